@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -28,12 +29,22 @@ public class PruebasInstalar : IDisposable {
         }
     }
 
+    /// <summary>Los procesos que corren desde la carpeta instalada, con su línea de comando.</summary>
+    private Dictionary<int, string> Procesos() {
+        var procesos = new Dictionary<int, string>();
+        foreach (string d in Directory.GetDirectories("/proc")) {
+            string c;
+            try { c = File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' '); } catch { continue; }
+            int pid;
+            if (c.Contains(Programa) && int.TryParse(Path.GetFileName(d), out pid)) procesos[pid] = c;
+        }
+        return procesos;
+    }
+
     /// <summary>Las líneas de comando de las bandejitas que corren desde la carpeta instalada.</summary>
     private string[] Bandejas() {
         string exe = Path.Combine(Programa, "Chatoteca.exe");
-        return Directory.GetDirectories("/proc").Select(d => {
-            try { return File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' '); } catch { return ""; }
-        }).Where(c => c.Contains(exe)).ToArray();
+        return Procesos().Values.Where(c => c.Contains(exe)).ToArray();
     }
 
     [Fact]
@@ -56,11 +67,7 @@ public class PruebasInstalar : IDisposable {
     }
 
     public void Dispose() {
-        foreach (string d in Directory.GetDirectories("/proc")) {
-            string c;
-            try { c = File.ReadAllText(Path.Combine(d, "cmdline")); } catch { continue; }
-            if (c.Contains(Programa)) try { Process.GetProcessById(int.Parse(Path.GetFileName(d))).Kill(); } catch { }
-        }
+        foreach (int pid in Procesos().Keys) try { Process.GetProcessById(pid).Kill(); } catch { }
         try { int codigo; Bandeja.PedirJson(Ayuda.Motor + "salir", "{}", out codigo); } catch { }
     }
 }

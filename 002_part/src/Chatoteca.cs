@@ -261,6 +261,8 @@ internal class Bandeja : ApplicationContext {
             } else {
                 fallas++;
                 Pintar("rojo", "Chatoteca: no responde");
+                // Corrigió su falla: que el próximo desperfecto empiece de cero.
+                if ((DateTime.Now - ultimoReinicio).TotalMinutes > 30) reinicios = 0;
                 // Pausa creciente: 3 intentos seguidos, luego 2 min de pausa, y 10 min si sigue.
                 int pausa = reinicios > 5 ? 600 : reinicios > 2 ? 120 : 0;
                 // Once the pause has passed, a dead or untracked engine restarts on the first
@@ -270,8 +272,6 @@ internal class Bandeja : ApplicationContext {
                     (!vivo || fallas >= 3)) {
                     Reiniciar(vivo ? "no respondía" : "se había cerrado");
                 }
-                // Corrigió su falla: que el próximo desperfecto empiece de cero.
-                if ((DateTime.Now - ultimoReinicio).TotalMinutes > 30) reinicios = 0;
             }
         }
         } finally { ocupado = false; }

@@ -94,7 +94,7 @@ public class PruebasVentanas : ConBandeja {
         Ayuda.Contestar(disco, DialogResult.OK);
         elegir.PerformClick();
         string nueva = Path.Combine(disco, "Chatoteca");
-        Assert.True(Ayuda.Esperar(() => donde.Text == nueva));
+        Assert.True(Ayuda.Esperar(() => donde.Text == nueva && elegir.Enabled));
         Assert.Equal("Listo: tu biblioteca ahora está en " + nueva, aviso.Text);
         Assert.Equal("hola", File.ReadAllText(Path.Combine(nueva, "chats", "mama.txt")));
         Assert.False(Directory.Exists(antes));

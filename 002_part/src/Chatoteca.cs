@@ -187,7 +187,7 @@ internal class Bandeja : ApplicationContext {
         // Asks politely first, with a 3-second limit. Errors are ignored because the engine may
         // already be down.
         try { Pedir(SALIR, "POST", 3000); } catch {}
-        System.Threading.Thread.Sleep(800);
+        Thread.Sleep(800);
         // Only a process this tray started can be killed. An engine started by the installer is
         // reached only by the POST above.
         try { if (proceso != null && !proceso.HasExited) proceso.Kill(); } catch {}
@@ -202,7 +202,7 @@ internal class Bandeja : ApplicationContext {
         Anotar("Reinicio: " + motivo);
         Pintar("rojo", "Chatoteca: reiniciando…");
         Detener();
-        System.Threading.Thread.Sleep(1000);
+        Thread.Sleep(1000);
         Arrancar();
         fallas = 0;
         ultimoReinicio = DateTime.Now;
@@ -394,8 +394,8 @@ internal class Bandeja : ApplicationContext {
         int lado = Math.Max(16, SystemInformation.SmallIconSize.Width);
         Bitmap grande = new Bitmap(lado, lado, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         using (Graphics g = Graphics.FromImage(grande)) {
-            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-            g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+            g.PixelOffsetMode = PixelOffsetMode.HighQuality;
             g.DrawImage(png, new Rectangle(0, 0, lado, lado));
         }
         return Icon.FromHandle(grande.GetHicon());

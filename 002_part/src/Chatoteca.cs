@@ -316,9 +316,9 @@ internal class Bandeja : ApplicationContext {
         pedido.Headers["X-Chatoteca"] = "bandeja";
         // An empty POST needs an explicit zero length to be sent without a body.
         if (verbo == "POST") pedido.ContentLength = 0;
-        using (HttpWebResponse dio = (HttpWebResponse)pedido.GetResponse())
-        using (StreamReader quedo = new StreamReader(dio.GetResponseStream()))
-            return quedo.ReadToEnd();
+        using (HttpWebResponse respuesta = (HttpWebResponse)pedido.GetResponse())
+        using (StreamReader lector = new StreamReader(respuesta.GetResponseStream()))
+            return lector.ReadToEnd();
     }
 
     // Para las ventanas que hablan con el motor.
@@ -392,13 +392,13 @@ internal class Bandeja : ApplicationContext {
         // Draws at the system small-icon size, never below 16 px, into a 32-bit ARGB bitmap so
         // transparency survives.
         int lado = Math.Max(16, SystemInformation.SmallIconSize.Width);
-        Bitmap grande = new Bitmap(lado, lado, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using (Graphics g = Graphics.FromImage(grande)) {
+        Bitmap lienzo = new Bitmap(lado, lado, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using (Graphics g = Graphics.FromImage(lienzo)) {
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
             g.DrawImage(png, new Rectangle(0, 0, lado, lado));
         }
-        return Icon.FromHandle(grande.GetHicon());
+        return Icon.FromHandle(lienzo.GetHicon());
     }
 
     private static void Abrir(string url) {

@@ -241,7 +241,7 @@ internal class Bandeja : ApplicationContext {
                     avisoPrimeraDado = true;
                     // The pc and nombre fields from the status reply are URL-escaped into the
                     // query string.
-                    Abrir("https://cuentas.example/chatoteca/cuenta.html?pc=" + Uri.EscapeDataString(Campo(dice, "pc")) + "&nombre=" + Uri.EscapeDataString(Campo(dice, "nombre")));
+                    Abrir(CUENTA + "?pc=" + Uri.EscapeDataString(Campo(dice, "pc")) + "&nombre=" + Uri.EscapeDataString(Campo(dice, "nombre")));
                     icono.ShowBalloonTip(15000, "Chatoteca quedó instalada",
                         "Ahora abre el app Chatoteca en tu celular (en el mismo Wi-Fi) y entra con tu cuenta. Aquí no tienes que hacer nada más.",
                         ToolTipIcon.Info);
@@ -281,7 +281,7 @@ internal class Bandeja : ApplicationContext {
         // Cuando empieza a bajar la copia de WhatsApp, la ventana de la copia se muestra sola.
         string dice = null;
         // The 1.5-second limit keeps each poll shorter than the 2-second timer interval.
-        try { dice = Pedir("http://127.0.0.1:8765/local/avance", "GET", 1500); } catch {}
+        try { dice = Pedir(VentanaCopia.URL, "GET", 1500); } catch {}
         bool bajando = dice != null && dice.Contains("\"activa\": true");
         if (bajando) {
             textoCopia = "Chatoteca: copiando tu WhatsApp " + Campo(dice, "porcentaje");
